@@ -255,9 +255,7 @@ namespace WinFontsForAll
 		public void unregisterAllFonts()
 		{
 			string fontDir = getUserFontDir() + Path.DirectorySeparatorChar;
-			// Only .ttf files are unregistered here, though startup registers every file in the
-			// folder.
-			var files = System.IO.Directory.GetFiles(fontDir, "*.ttf");
+			var files = System.IO.Directory.GetFiles(fontDir, "*.*");
 
 			foreach (string file in files)
 			{
