@@ -86,7 +86,7 @@ namespace WinFontsForAll
 
 			listView_fonts.KeyUp += new KeyEventHandler(onListViewFontsKeypress);
 			listView_fonts.AllowDrop = true;
-			listView_fonts.DragEnter += new DragEventHandler(listViewFonts_DragEnter);
+			listView_fonts.Drop += new DragEventHandler(listViewFonts_Drop);
 
 			dataGridView_fonts.Columns[0].Width = listView_fonts.Width;
 
@@ -104,7 +104,7 @@ namespace WinFontsForAll
 			unregisterAllFonts();
 		}
 
-		private void listViewFonts_DragEnter(object sender, DragEventArgs e)
+		private void listViewFonts_Drop(object sender, DragEventArgs e)
 		{
 			if (e.Data.GetDataPresent(DataFormats.FileDrop))
 			{
