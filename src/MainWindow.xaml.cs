@@ -129,8 +129,15 @@ namespace WinFontsForAll
 		public void copyFontFile(string from, string filename)
 		{
 			string fontdir = getUserFontDir() + Path.DirectorySeparatorChar;
-			// File.Copy without overwrite throws if a file of that name already exists.
-			File.Copy(from, fontdir + filename);
+			// A file of that name already in the folder is reported and kept, not overwritten.
+			try
+			{
+				File.Copy(from, fontdir + filename);
+			}
+			catch (IOException e)
+			{
+				MessageBox.Show(e.Message, "Could not add font.");
+			}
 		}
 
 		public void deleteFontFile(string filename)
