@@ -196,14 +196,16 @@ namespace WinFontsForAll
 			{
 				rk.DeleteValue("WinFontsForAll", false);
 			}
+			rk.Close();
 		}
 
 		public static bool getAutostart()
 		{
-			RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
-
-			if (rk.GetValue("WinFontsForAll") == null) return false;
-			else return true;
+			using (RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true))
+			{
+				if (rk.GetValue("WinFontsForAll") == null) return false;
+				else return true;
+			}
 		}
 
 		//Installs font
