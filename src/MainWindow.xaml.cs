@@ -182,12 +182,12 @@ namespace WinFontsForAll
 			MessageBox.Show("test", "test");
 		}
 
-		public static void setAutostart(bool y)
+		public static void setAutostart(bool enable)
 		{
 			// Opens the per-user Run key writable; a null key would throw on the next call.
 			RegistryKey rk = Registry.CurrentUser.OpenSubKey("SOFTWARE\\Microsoft\\Windows\\CurrentVersion\\Run", true);
 
-			if (y)
+			if (enable)
 			{
 				// Stores the assembly path so Windows starts this executable at logon.
 				rk.SetValue("WinFontsForAll", Assembly.GetExecutingAssembly().Location);
