@@ -92,9 +92,8 @@ namespace WinFontsForAll
 
 			StateChanged += new EventHandler(OnStateChange);
 
-			AppDomain currentDomain = AppDomain.CurrentDomain;
 			// ProcessExit unregisters the session fonts and stops the watcher when the app closes.
-			currentDomain.ProcessExit += new EventHandler(OnProcessExit);
+			AppDomain.CurrentDomain.ProcessExit += new EventHandler(OnProcessExit);
 		}
 
 		//Cleanup on exit
@@ -111,11 +110,10 @@ namespace WinFontsForAll
 				// Files already listed by name are skipped; the copy into the font folder then
 				// triggers the watcher, which installs the font.
 				string[] files = (string[])e.Data.GetData(DataFormats.FileDrop);
-				List<string> fileList = files.ToList();
 
-				if (!fileList.Any()) return;
+				if (!files.Any()) return;
 
-				foreach (var f in fileList)
+				foreach (var f in files)
 				{
 					string name = getFilename(f);
 					if (!installedFonts.Contains(name))
@@ -269,8 +267,7 @@ namespace WinFontsForAll
 			foreach (string file in files)
 			{
 				string name = Path.GetFileName(file);
-				string path = fontDir + name;
-				RemoveFontResource(path);
+				RemoveFontResource(file);
 				installedFonts.Remove(name);
 			}
 		}
@@ -278,11 +275,10 @@ namespace WinFontsForAll
 		//Triggered when font directory is changed
 		private void FontOnChanged(object source, FileSystemEventArgs e)
 		{
-			WatcherChangeTypes wct = e.ChangeType;
 			string path = e.FullPath;
 
 			//when font is created, installfont
-			string wctStr = wct.ToString().ToLower();
+			string wctStr = e.ChangeType.ToString().ToLower();
 
 			// Changed events also reach this handler but are neither installed nor removed.
 			if (wctStr == "created")
