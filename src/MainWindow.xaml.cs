@@ -36,7 +36,7 @@ namespace WinFontsForAll
 		/// Set in the constructor; the tray command and state handler reach the window through
 		/// this.
 		/// </summary>
-		public static System.Windows.Window winref = null;
+		public static Window winref = null;
 
 		/// <summary>
 		/// Minimizing sends the window to the tray instead of the taskbar.
@@ -262,7 +262,7 @@ namespace WinFontsForAll
 		public void unregisterAllFonts()
 		{
 			string fontDir = getUserFontDir() + Path.DirectorySeparatorChar;
-			var files = System.IO.Directory.GetFiles(fontDir, "*.*");
+			var files = Directory.GetFiles(fontDir, "*.*");
 
 			foreach (string file in files)
 			{
@@ -331,7 +331,7 @@ namespace WinFontsForAll
 		//Creates Font Directory in user dir, if it not exists
 		public static void setupFontDir()
 		{
-			string fontdir = WinFontsForAll.MainWindow.getUserFontDir();
+			string fontdir = getUserFontDir();
 
 			if (!Directory.Exists(fontdir)) Directory.CreateDirectory(fontdir);
 		}
@@ -372,7 +372,7 @@ namespace WinFontsForAll
 			
 
 			foreach (string name in fontNames) { 
-				if (MessageBox.Show("Permanently delete font \"" + name + "\"?", "Confirmation", System.Windows.MessageBoxButton.YesNo) == MessageBoxResult.Yes)
+				if (MessageBox.Show("Permanently delete font \"" + name + "\"?", "Confirmation", MessageBoxButton.YesNo) == MessageBoxResult.Yes)
 				{
 					string fontDir = getUserFontDir() + Path.DirectorySeparatorChar;
 					// Uninstall also deletes the file, so the later watcher Deleted event finds it
