@@ -3,7 +3,7 @@ namespace Hardcodet.Wpf.TaskbarNotification
 {
 	public class TaskbarIcon : H.NotifyIcon.TaskbarIcon
 	{
-		// Shows the icon at once, as the original does, without waiting to join a visual tree.
+		// Shows the icon at once, as Hardcodet's TaskbarIcon does, without waiting to join a visual tree.
 		public TaskbarIcon()
 		{
 			ForceCreate(false);
